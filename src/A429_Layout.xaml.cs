@@ -716,7 +716,7 @@ namespace S2309_DATA_PANEL
                                 tab = lsb.ToString().PadLeft(5);
                             }
                             updateValue += "  " + tab + " " + p.Name + ": ";
-                            if (p.Encoding != default(SharedMemory.MemoryParameter.ParameterEncoding))
+                            if (p.Encoding != default(SharedMemory.MemoryParameter.EncodingType))
                             {
                                 updateValue += p.Value.ToString() + p.Units + "\n";
                             }

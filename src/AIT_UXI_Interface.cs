@@ -13,7 +13,6 @@ namespace S2309_DATA_PANEL
     /// </summary>
     public class AIT_UXI_Interface : S2309_Interface
     {
-        public String SerialNumber;
 
         public AIT_UXI_Interface()
         {

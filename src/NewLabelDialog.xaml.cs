@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 
-using Translate_Bin_Ascii;
 
 using Ait.Owl429Sharp;
 using U2004_11_Dll_Library;

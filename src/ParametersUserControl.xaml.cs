@@ -1,5 +1,5 @@
 using S2309_DATA_PANEL.Properties;
-using SharedMemory;
+using static S2309_DATA_PANEL.SharedMemory;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using S2309_DATA_PANEL.Common;
-using S2309_DATA_PANEL.U1713_11_Dev_Board.Expert_Display;
 using U1713_11_Dll_Library;
 
 namespace S2309_DATA_PANEL {

@@ -6,16 +6,15 @@ using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Linq;
 
-using SharedMemory;
+using static S2309_DATA_PANEL.SharedMemory;
 
 using U1713_11_Dll_Library;
 
 using Ait.Owl429Sharp;
 
-using U1713_11_Interface;
+using static S2309_DATA_PANEL.U1713_11_Interface;
 
 using Xceed.Wpf.AvalonDock.Layout;
-using Xceed.Wpf.AvalonDock.Controls;
 
 namespace S2309_DATA_PANEL
 {

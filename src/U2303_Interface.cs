@@ -137,7 +137,7 @@ namespace S2309_DATA_PANEL
             }
             catch (Exception err)
             {
-                MessageBox.Show("unexpected error connecting to '" + ConnectionName + "'\nerr: " + err.Message, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("unexpected error connecting to '" + ConnectionName + "'\nerr: " + err.Message, "", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return false;
             }
         }
@@ -158,7 +158,7 @@ namespace S2309_DATA_PANEL
             }
             catch (Exception err)
             {
-                MessageBox.Show("unexpected error disconnecting to '" + ConnectionName + "'\nerr: " + err.Message, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("unexpected error disconnecting to '" + ConnectionName + "'\nerr: " + err.Message, "", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
 

@@ -7,7 +7,6 @@ using U1713_11_Dll_Library;
 using System.Xml.Linq;
 using System.ComponentModel;
 using Ait.Owl429Sharp;
-using Translate_Bin_Ascii;
 
 namespace S2309_DATA_PANEL
 {

@@ -1,5 +1,5 @@
 using Microsoft.Win32;
-using SharedMemory;
+using static S2309_DATA_PANEL.SharedMemory;
 using System;
 using System.ComponentModel;
 using System.Windows;
@@ -57,7 +57,7 @@ namespace S2309_DATA_PANEL
                             // The board receives the raw value, the inverse of the display
                             // mapping: raw = displayed / VoltageFactor - VoltageIndex. With factor
                             // 2 and index 0.5, a displayed 5 is sent as 2.
-                            hardware.SIGNAL_IN_STIM_Set(port, ModeRequest, (Parameter.Value / VoltageFactor) - VoltageIndex);
+                            hardware.SIGNAL_IN_STIM_Set(port, ModeRequest, (Convert.ToDouble(Parameter.Value) / VoltageFactor) - VoltageIndex);
                             Mode = ModeRequest;
                             // Opacity 0.6 marks a value written but not yet confirmed by readback;
                             // it returns to 1 once the board value matches.
@@ -106,7 +106,7 @@ namespace S2309_DATA_PANEL
                             {
                                 Parameter.SetMemoryParameterValue(this, Parameter.Value, DateTimeOffset.UtcNow);
                                 NotifyPropertyChange(nameof(EngineeringUnits));
-                                hardware.SIGNAL_IN_STIM_Set(port, Mode, (Parameter.Value / VoltageFactor) - VoltageIndex);
+                                hardware.SIGNAL_IN_STIM_Set(port, Mode, (Convert.ToDouble(Parameter.Value) / VoltageFactor) - VoltageIndex);
                             }
                             else
                             {
