@@ -517,9 +517,10 @@ namespace S2309_DATA_PANEL
                         if (ml == null)
                         {
                             ml = cachedWord.Memory.Clone(this, 0);
+                            dict[(record.Label * 4) + record.Sdi] = ml;
                         }
-                        ml.SetMemoryLocation(this, cachedWord.Word, DateTimeOffset.UtcNow);
-                        foreach (var parameter in cachedWord.Memory.Parameters)
+                        ml.SetMemoryLocation(this, record.Word, DateTimeOffset.UtcNow);
+                        foreach (var parameter in ml.Parameters)
                         {
                             log_line += "," + parameter.Name + ":" + parameter.ValueString;
                             if (parameter.Units != "")

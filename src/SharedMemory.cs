@@ -307,8 +307,8 @@ namespace S2309_DATA_PANEL
                 foreach (MemoryParameter par in Parameters)
                 {
                     // The clones are not added to any SharedMemory list. The constructor adds each
-                    // one to the new location, and the explicit Add here adds it a second time.
-                    memory.Parameters.Add(new MemoryParameter(memory, par.XmlDefinition));
+                    // one to the new location.
+                    new MemoryParameter(memory, par.XmlDefinition);
                 }
                 return memory;
             }
@@ -583,21 +583,21 @@ namespace S2309_DATA_PANEL
                             {
                                 lim1 = ((highBitMask1) - 1) * fie.Resolution;
                             }
-                            double val1 = val;
-                            if (lim1 < val)
+                            double val1 = (val + fie.Index) * fie.Factor;
+                            if (lim1 < val1)
                             {
                                 val1 = lim1;
                             }
                             if (fie.IsSigned)
                             {
-                                if (val < lim1 * -1)
+                                if (val1 < lim1 * -1)
                                 {
                                     val1 = lim1 * -1;
                                 }
                             }
                             else
                             {
-                                if (val < 0)
+                                if (val1 < 0)
                                 {
                                     val1 = 0;
                                 }
@@ -644,11 +644,9 @@ namespace S2309_DATA_PANEL
                             mem = mem & trueMask1;
                             mem = mem | mem1;
 
-                            // Subtracts this field's share so the next lower field encodes the
-                            // remainder. This uses × factor + index while decoding uses ÷ factor −
-                            // index, so the two only mirror each other when factor is 1 and index
-                            // is 0.
-                            val -= (((double)val1L * fie.Resolution * fie.Factor) + fie.Index);
+                            // Subtracts this field's decoded share, raw × resolution ÷ factor −
+                            // index, so the next lower field encodes the remainder.
+                            val -= (((double)val1L * fie.Resolution) / fie.Factor) - fie.Index;
                         }
                         Memory.SetMemoryLocation(setter_, mem, time_);
                     }
