@@ -7,7 +7,6 @@ namespace FTD2XX_NET
         public enum FT_STATUS
         {
             FT_OK,
-            FT_INVALID_HANDLE,
             FT_DEVICE_NOT_FOUND,
             FT_DEVICE_NOT_OPENED
         }
