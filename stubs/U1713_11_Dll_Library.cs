@@ -1,8 +1,9 @@
 // Stand-in for U1713_11_Dll_Library, the U1713-11 stimulation board's own library (a device that no
 // registry serves here). It is an in-memory board: every Set, Schedule, Start, Stop, speed, Configure and
-// Update call is kept where the matching readback member returns it, the buses bring no traffic, and
-// Communicate answers a frame with the same frame (a loopback). The vendor's library replaces it on a
-// bench PC.
+// Update call is kept where the matching readback member returns it, each A429 word scheduled on a running
+// port comes back as a record of that port once per its rate, a running UART port gives back the payload it
+// transmits, nothing else is on the lines, its discrete outputs can sense, and Communicate answers a frame
+// with the same frame (a loopback). The vendor's library replaces it on a bench PC.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -103,6 +104,8 @@ namespace U1713_11_Dll_Library
                 /// </summary>
                 public Dictionary<uint, uint> TxWords = new Dictionary<uint, uint>();
                 public Dictionary<uint, ushort> TxRates = new Dictionary<uint, ushort>();
+                // When each scheduled word last came back.
+                internal Dictionary<uint, DateTimeOffset> TxSent = new Dictionary<uint, DateTimeOffset>();
             }
         }
 
@@ -207,7 +210,7 @@ namespace U1713_11_Dll_Library
             for (int i = 0; i < SIGNAL_IN_STIM_X.Length; i++)
                 SIGNAL_IN_STIM_X[i] = new SIGNAL_IN_STIM() { PortMode = SIGNAL_IN_STIM.Mode.GND_OPEN_STIM };
             for (int i = 0; i < GND_DISC_OUT_STIM_X.Length; i++)
-                GND_DISC_OUT_STIM_X[i] = new DISC_OUT_STIM();
+                GND_DISC_OUT_STIM_X[i] = new DISC_OUT_STIM() { Is_SENSE_Capable = true };
             for (int i = 0; i < PASS_THRU_STIM_X.Length; i++)
                 PASS_THRU_STIM_X[i] = new DISC_OUT_STIM();
             for (int i = 0; i < UART_STIM_Ports.Length; i++)
@@ -242,14 +245,35 @@ namespace U1713_11_Dll_Library
             return (byte[])frame.Clone();
         }
 
+        private readonly DateTimeOffset made = DateTimeOffset.UtcNow;
+
         public List<A429.Record> A429_AsyncCommunicate()
         {
-            return new List<A429.Record>();
+            List<A429.Record> records = new List<A429.Record>();
+            DateTimeOffset now = DateTimeOffset.UtcNow;
+            foreach (A429.PortStatus status in A429_PortStatuses.Where(pred => pred.IsRunning))
+            {
+                foreach (KeyValuePair<uint, uint> tx in status.TxWords.ToList())
+                {
+                    DateTimeOffset sent;
+                    if (status.TxSent.TryGetValue(tx.Key, out sent) && (now - sent).TotalMilliseconds < status.TxRates[tx.Key])
+                        continue;
+                    status.TxSent[tx.Key] = now;
+                    // Ticks count the milliseconds since the board was made, from 1.
+                    records.Add(new A429.Record() { PortId = status.PortId, Word = tx.Value, Ticks = (uint)(now - made).TotalMilliseconds + 1, Time = now });
+                }
+            }
+            return records;
         }
 
         public List<UART_STIM.Hardware.Buffer> UART_STIM_AsyncCommunicate(Port port, bool is_rx)
         {
-            return new List<UART_STIM.Hardware.Buffer>();
+            List<UART_STIM.Hardware.Buffer> buffers = new List<UART_STIM.Hardware.Buffer>();
+            UART_STIM.Hardware uart = UART_STIM_Ports[port - Port.UART_0_STIM];
+            // Nothing else is on the lines, so only what the port transmits comes back.
+            if (!is_rx && uart.IsRun && uart.TxPayload != null)
+                buffers.Add(new UART_STIM.Hardware.Buffer() { IsRx = false, Frame = new List<byte>(uart.TxPayload), Time = DateTimeOffset.UtcNow });
+            return buffers;
         }
 
         private A429.PortStatus A429_Of(Port port)

@@ -1,7 +1,8 @@
 // Stand-in for U2004_11_Dll_Library, the U2004 ARINC 429 server's own library (a device that no registry
 // serves here). It is an in-memory board: what is set, scheduled, started or stopped is kept and read back,
-// the bus brings no traffic, and Communicate answers a frame with the same frame (a loopback). The vendor's
-// library replaces it on a bench PC.
+// each word scheduled on a running port comes back as a record of that port once per its rate, nothing else
+// is on the bus, and Communicate answers a frame with the same frame (a loopback). The vendor's library
+// replaces it on a bench PC.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,6 +63,8 @@ namespace U2004_11_Dll_Library
             /// </summary>
             public Dictionary<uint, ushort> TxRates = new Dictionary<uint, ushort>();
             public Dictionary<uint, uint> TxWords = new Dictionary<uint, uint>();
+            // When each scheduled word last came back.
+            internal Dictionary<uint, DateTimeOffset> TxSent = new Dictionary<uint, DateTimeOffset>();
         }
 
         public class UsbPort
@@ -104,9 +107,25 @@ namespace U2004_11_Dll_Library
             IsAsync = is_async;
         }
 
+        private readonly DateTimeOffset made = DateTimeOffset.UtcNow;
+
         public List<A429Record> AsyncCommunicate()
         {
-            return new List<A429Record>();
+            List<A429Record> records = new List<A429Record>();
+            DateTimeOffset now = DateTimeOffset.UtcNow;
+            foreach (PortStatus status in Status.Where(pred => pred.IsRunning))
+            {
+                foreach (KeyValuePair<uint, uint> tx in status.TxWords.ToList())
+                {
+                    DateTimeOffset sent;
+                    if (status.TxSent.TryGetValue(tx.Key, out sent) && (now - sent).TotalMilliseconds < status.TxRates[tx.Key])
+                        continue;
+                    status.TxSent[tx.Key] = now;
+                    // Ticks count the milliseconds since the board was made, from 1.
+                    records.Add(new A429Record() { Port = status.Port, Word = tx.Value, Ticks = (uint)(now - made).TotalMilliseconds + 1, Time = now });
+                }
+            }
+            return records;
         }
 
         public byte[] Communicate(byte[] frame, bool wait_for_reply)
