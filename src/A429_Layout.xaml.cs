@@ -282,6 +282,7 @@ namespace S2309_DATA_PANEL
                                 if ((XmlDefinition.Attribute("speed") != null) && (XmlDefinition.Attribute("speed").Value == "Low"))
                                 {
                                     IsHs = false;
+                                    IsHsUserEdit = true;
                                 }
                             }
 
@@ -304,6 +305,9 @@ namespace S2309_DATA_PANEL
                                 if (word.Attribute("sdi") != null) sdi = Convert.ToUInt32(Utilities.PythonValueConverter(word.Attribute("sdi").Value));
                                 ushort rate = 10;
                                 if (word.Attribute("rate") != null) rate = Convert.ToUInt16(Utilities.PythonValueConverter(word.Attribute("rate").Value));
+                                // The label's slot is marked unique first, so that GetCache finds
+                                // this SDI's own slot.
+                                if (word.Attribute("sdi") != null) GetCache(label, 0).IsUniqueSDI = true;
                                 var cachedWord = GetCache(label, sdi);
                                 // A word that lists an sdi attribute gets its own slot per SDI.
                                 // Without one it shares the slot for all SDIs.

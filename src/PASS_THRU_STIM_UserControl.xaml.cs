@@ -42,8 +42,8 @@ namespace S2309_DATA_PANEL
                 port.ValueRequest = Convert.ToInt32(!((double)port.Parameter.Value == 0.0));
                 port.IsUserEditting = false;
                 port.Opacity = 0.7;
-                // Moving focus away makes the binding write Value, which here only clears the
-                // editing flag.
+                // Moving focus away makes the binding write Value, so the entered text also goes
+                // through the Value setter.
                 PASS_THRU_T.MoveFocus(new System.Windows.Input.TraversalRequest(FocusNavigationDirection.Next));
             }
             else
@@ -226,8 +226,9 @@ namespace S2309_DATA_PANEL
             get { return (this.Parameter.ValueString + " " + this.Parameter.Units).Trim(); }
             set
                   {
-                    // Typed text is not written here; in sense mode the key handler has already
-                    // stored it.
+                    // Written with "user" as setter, so the next Update sees a different setter
+                    // and drives the hardware.
+                    this.Parameter.SetMemoryParameterValueString("user", value, DateTimeOffset.UtcNow);
                     this.IsUserEditting = false;
                 }
             }

@@ -37,9 +37,9 @@ namespace S2309_DATA_PANEL
                 if (MemoryParameters.Any(pred => (pred.Name == par_name && pred.IsWellKnownName)))
                 {
                     MemoryParameter memPar = MemoryParameters.First(pred => (pred.Name == par_name && pred.IsWellKnownName));
-                    memPar.XmlDefinition = par_;
                     memPar.Memory.Parameters.Remove(memPar);
                     memPar.Memory = mem_;
+                    memPar.XmlDefinition = par_;
                     mem_.Parameters.Add(memPar);
                     return memPar;
                 }
@@ -99,6 +99,8 @@ namespace S2309_DATA_PANEL
                         // position in MemoryLocations at the time they are created.
                         MemoryPayload.PayloadIndex payIndex = new MemoryPayload.PayloadIndex(AddNew_MemoryLocation(origin), index);
                         memPay.PayloadIndexes.Add(payIndex);
+                        if (payIndex.IsFixed)
+                            payIndex.Memory.SetMemoryLocation(payIndex, payIndex.Fixed, DateTimeOffset.UtcNow);
                         foreach(XElement parameter in index.Elements("parameter"))
                         {
                             MemoryParameter memPar = AddNew_MemoryParameter(payIndex.Memory, parameter);
@@ -604,8 +606,11 @@ namespace S2309_DATA_PANEL
                             }
 
                             // The cast truncates toward zero, so a value between two steps rounds
-                            // down in magnitude. For example, 2.9 at resolution 1 stores 2.
-                            long val1L = (long)(val1 / fie.Resolution);
+                            // down in magnitude. For example, 2.9 at resolution 1 stores 2. A value
+                            // that is a whole number of steps, to within rounding noise, stores
+                            // that step: 0.3 at resolution 0.1 stores 3.
+                            double steps1 = val1 / fie.Resolution;
+                            long val1L = (long)(Math.Abs(steps1 - Math.Round(steps1)) < 1e-6 ? Math.Round(steps1) : steps1);
                             long trueMask1 = -1;
                             // Builds a mask of the low Length bits. Length 16 gives 0xFFFF and
                             // length 64 gives all ones. Length 0 would shift by 64, which C#

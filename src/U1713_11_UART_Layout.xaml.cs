@@ -295,7 +295,7 @@ namespace S2309_DATA_PANEL
                                 {
                                     // fault independent of the ICD indexes that are fixed and they don't match
                                     FaultCounter++;
-                                    Status = "not aligned " + FaultCounter++;
+                                    Status = "not aligned " + FaultCounter;
                                 }
                             }
                         }

@@ -68,6 +68,17 @@ public class SharedMemoryTests
         Assert.Equal(35.0, fields.Value);
         Assert.Equal(0x23L, (location.Memory >> 16) & 0xFF);
         Assert.Equal("user", location.Setter);
+
+        // a value that is a whole number of steps encodes to that step; one between steps truncates
+        var steps = memory.AddNew_MemoryLocation("bus");
+        var freq = Define(memory, steps, "<parameter name='FREQ_A' bit='11' length='12' resolution='0.1'/>");
+        var split = Define(memory, steps, "<parameter name='split'><field bit='5' length='4' resolution='1'/><field bit='1' length='4' resolution='0.1'/></parameter>");
+        freq.SetMemoryParameterValue("user", 0.3, Now);
+        split.SetMemoryParameterValue("user", 9.7, Now);
+        Assert.Equal(0x97L, steps.Memory & 0xFF);
+        Assert.Equal(3L, steps.Memory >> 10);
+        freq.SetMemoryParameterValue("user", 0.35, Now);
+        Assert.Equal(3L, steps.Memory >> 10);
     }
 
     [Fact]
@@ -124,8 +135,8 @@ public class SharedMemoryTests
         var first = memory.AddNew_MemoryLocation("a");
         var second = memory.AddNew_MemoryLocation("b");
 
-        var original = Define(memory, first, "<parameter name='ABC_DEF' length='8'/>");
-        var redefined = Define(memory, second, "<parameter name='ABC_DEF' bit='9' length='8'/>");
+        var original = Define(memory, first, "<parameter name='ABC_DEF' length='8' value='5'/>");
+        var redefined = Define(memory, second, "<parameter name='ABC_DEF' bit='9' length='8' value='7'/>");
         var plain = Define(memory, second, "<parameter name='plain' length='8'/>");
 
         Assert.Same(original, redefined);
@@ -133,6 +144,9 @@ public class SharedMemoryTests
         Assert.Empty(first.Parameters);
         Assert.Equal(1, second.Parameters.Count(pred => pred == original));
         Assert.Equal(9u, original.Fields[0].Bit);
+        // the new definition's initial value lands in the new location only
+        Assert.Equal(5L, first.Memory);
+        Assert.Equal(0x700L, second.Memory);
         Assert.Equal(new[] { original }, memory.MemoryParameters);
         Assert.False(plain.IsWellKnownName);
     }
@@ -174,6 +188,7 @@ public class SharedMemoryTests
             "<index start='3' length='1' fixed='0x7E'/>" +
             "<index start='4' length='2'><parameter name='count' length='16'/></index>" +
             "</payload>"));
+        Assert.Equal(new byte[] { 0, 0, 0x7E, 0, 0 }, payload.GetMemoryPayload());
 
         payload.SetMemoryPayload("hw", new byte[] { 0x34, 0x12, 0x7E, 0x05, 0x00 }, Now);
 
