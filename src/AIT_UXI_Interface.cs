@@ -293,6 +293,10 @@ namespace S2309_DATA_PANEL
                     }
                 }
             }
+            catch (ThreadAbortException)
+            {
+                // Disconnect stops the worker this way; that is not an error.
+            }
             catch (Exception E)
             {
                 System.Windows.MessageBox.Show("data worker error with U2004 Server" + "\n" + E.Message);

@@ -85,14 +85,18 @@ namespace S2309_DATA_PANEL
             // enumerated.
             foreach (var layout in Layouts.ToList())
             {
-                if (((MainWindow)Application.Current.MainWindow).ClosedTabs.Any(pred => pred.Content == layout.Content))
-                {
-                    var x = ((MainWindow)Application.Current.MainWindow).ClosedTabs.First(pred => pred.Content == layout.Content);
-                    ((MainWindow)Application.Current.MainWindow).ClosedTabs.Remove(x);
-                }
-
+                // The main window is only reached on the UI thread, and a worker that finds its
+                // port closed calls this from its own thread.
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (((MainWindow)Application.Current.MainWindow).ClosedTabs.Any(pred => pred.Content == layout.Content))
+                    {
+                        var x = ((MainWindow)Application.Current.MainWindow).ClosedTabs.First(pred => pred.Content == layout.Content);
+                        ((MainWindow)Application.Current.MainWindow).ClosedTabs.Remove(x);
+                        ((MainWindow)Application.Current.MainWindow).ClosedTabsMenuItem.ItemsSource = null;
+                        ((MainWindow)Application.Current.MainWindow).ClosedTabsMenuItem.ItemsSource = ((MainWindow)Application.Current.MainWindow).ClosedTabs;
+                    }
+
                     try
                     {
                         // The handler is detached before Close so tabs closed here are not added

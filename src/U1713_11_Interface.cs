@@ -328,6 +328,10 @@ namespace S2309_DATA_PANEL
                 }
                 this.Disconnect();
             }
+            catch (ThreadAbortException)
+            {
+                // Disconnect stops the worker this way; that is not an error.
+            }
             catch (Exception e)
             {
                 MessageBox.Show($"data worker error with U1713-11 Base Station\n" + e.Message);
