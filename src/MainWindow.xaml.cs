@@ -188,12 +188,13 @@ namespace S2309_DATA_PANEL
         private void OnReopenMenuItemClick(object sender, RoutedEventArgs e)
         {
             var menuItem = sender as MenuItem;
-            // Only closed-tab entries reopen; the content is rehosted under DefaultInterface
-            // rather than under the interface that first opened it.
+            // Only closed-tab entries reopen; the content is rehosted under the connected
+            // interface whose tabs held it, and content no board holds under DefaultInterface.
             if (menuItem != null && menuItem.DataContext.GetType() == typeof(ClosedTab))
             {
                 ClosedTab ct = (ClosedTab)menuItem.DataContext;
-                App.S2309.DefaultInterface.AddNewLayout(ct.Content, ct.Title, true);
+                S2309_Interface owner = App.S2309.Interfaces.FirstOrDefault(pred => pred.Layouts.Any(layout => layout.Content == ct.Content)) ?? App.S2309.DefaultInterface;
+                owner.AddNewLayout(ct.Content, ct.Title, true);
             }
         }
 
