@@ -236,6 +236,7 @@ namespace S2309_DATA_PANEL
                 for (int i = UnProcessedBuffers.Count - 1; i >= 0; i--)
                 {
                     U1713_11.UART_STIM.Hardware.Buffer buffer = UnProcessedBuffers[i];
+                    bool IsAligned = false, IsMisaligned = false;
                     for (int p = 0; p < Payloads.Count(); p++)
                     {
                         if (buffer.IsRx == Payloads[p].IsRx && Payloads[p].PayloadMemory != null)
@@ -267,6 +268,7 @@ namespace S2309_DATA_PANEL
                                 if (IsMatch == true)
                                 {
                                     Status = "";
+                                    IsAligned = true;
                                     // The guard makes the first (newest) matching buffer win;
                                     // later, older buffers for the same memory are skipped.
                                     if (!updatedMemories.Contains(Payloads[p].PayloadMemory))
@@ -293,12 +295,18 @@ namespace S2309_DATA_PANEL
                                 }
                                 else
                                 {
-                                    // fault independent of the ICD indexes that are fixed and they don't match
-                                    FaultCounter++;
-                                    Status = "not aligned " + FaultCounter;
+                                    // the ICD indexes that are fixed don't match this payload
+                                    IsMisaligned = true;
                                 }
                             }
                         }
+                    }
+                    // One fault for a buffer that matched none of the payloads of its direction
+                    // and length.
+                    if (IsMisaligned && !IsAligned)
+                    {
+                        FaultCounter++;
+                        Status = "not aligned " + FaultCounter;
                     }
                 }
                 // All queued buffers are consumed by this pass, including those that matched no
