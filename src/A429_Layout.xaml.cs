@@ -316,7 +316,7 @@ namespace S2309_DATA_PANEL
                                 // For example, label 0x12 with SDI 2 gives sdi_label 0x212.
                                 uint sdi_label = (sdi << 8) | (label & 0xff);
                                 uint dummy_word = cachedWord.Word; // the word's own slot; without sdi= it is the shared label's
-                                // Bits 10-31 are kept from the current shared value of the label,
+                                // Bits 10-31 are kept from the current value of the word's slot,
                                 // and bits 0-9 become the label and SDI. For example, a current
                                 // word of 0x60001C12 with sdi_label 0x212 becomes 0x60001E12.
                                 dummy_word = (dummy_word & ~(uint)(0x000003ff)) | (sdi_label & (uint)(0x000003ff));
