@@ -920,7 +920,9 @@ namespace S2309_DATA_PANEL
                 string column = e.Column.Header.ToString();
                 string updateValue = ((TextBox)e.EditingElement).Text;
                 A429ViewModel eci_grid = (A429ViewModel)DataContext;
-                UserUpdateValue(eci_grid, word, column, updateValue);
+                // An edit cancelled with Escape is not applied.
+                if (e.EditAction == DataGridEditAction.Commit)
+                    UserUpdateValue(eci_grid, word, column, updateValue);
                 word.IsUserEditting = false;
             }
         }
@@ -1039,11 +1041,12 @@ namespace S2309_DATA_PANEL
                 try
                 {
                     // Only the first 4 octal digits count. For example, "22" becomes "0022" = 18 =
-                    // 0x12. The upper bits come from the current word.
-                    var value_stripped = value.Replace(" ", "").Replace("0o", "").PadLeft(4, '0').Substring(0, 4);
+                    // 0x12. The upper bits come from the current word, and the "-SDI" suffix of a
+                    // unique-SDI row is dropped.
+                    var value_stripped = value.Split('-')[0].Replace(" ", "").Replace("0o", "").PadLeft(4, '0').Substring(0, 4);
                     var update_word = Convert.ToUInt32(value_stripped, 8);
                     update_word = (word.Word & 0xffffff00) | (update_word & 0xff);
-                    Change_A429Label(port, word, update_word);
+                    Change_A429Label(port, word, ref update_word);
                 }
                 catch
                 {
@@ -1060,13 +1063,13 @@ namespace S2309_DATA_PANEL
                     var update_word = Convert.ToUInt32(value_stripped, 16);
                     // An update is queued only when the label (and SDI, for unique words) is
                     // unchanged. A label change is handled as a remove followed by an add.
-                    if (Change_A429Label(port, word, update_word) == false)
+                    if (Change_A429Label(port, word, ref update_word) == false)
                     {
                         var add_remove = new Interface_A429Word();
                         add_remove.Word = update_word;
                         add_remove.Rate = word.Rate;
                         add_remove.Parity = word.Parity;
-                        add_remove.IsUniqueSdi = false;
+                        add_remove.IsUniqueSdi = word.IsUniqueSDI;
                         port.A429WordsToUpdate.Add(add_remove);
                     }
                     word.Memory.SetMemoryLocation(this, update_word, DateTimeOffset.UtcNow);
@@ -1084,13 +1087,13 @@ namespace S2309_DATA_PANEL
                     // back as 32 bits.
                     var value_stripped = value.Replace(" ", "").Replace("0b", "").PadLeft(32, '0').Substring(0, 32);
                     var update_word = Convert.ToUInt32(value_stripped, 2);
-                    if (Change_A429Label(port, word, update_word) == false)
+                    if (Change_A429Label(port, word, ref update_word) == false)
                     {
                         var add_remove = new Interface_A429Word();
                         add_remove.Word = update_word;
                         add_remove.Rate = word.Rate;
                         add_remove.Parity = word.Parity;
-                        add_remove.IsUniqueSdi = false;
+                        add_remove.IsUniqueSdi = word.IsUniqueSDI;
                         port.A429WordsToUpdate.Add(add_remove);
                     }
                     word.Memory.SetMemoryLocation("user", update_word, DateTimeOffset.UtcNow);
@@ -1136,7 +1139,7 @@ namespace S2309_DATA_PANEL
                 add_remove.Word = (uint)(word.Memory.Memory & 0xffffffff);
                 add_remove.Rate = word.Rate;
                 add_remove.Parity = word.Parity;
-                add_remove.IsUniqueSdi = false;
+                add_remove.IsUniqueSdi = word.IsUniqueSDI;
                 port.A429WordsToUpdate.Add(add_remove);
             }
             else if (column.ToLower() == "Rate".ToLower())
@@ -1178,7 +1181,7 @@ namespace S2309_DATA_PANEL
 
         // this is a helper function to determine if the label was actually updated,
         // and whether to remove and update with an updated label
-        private bool Change_A429Label(A429ViewModel port, A429Word word, uint update_word)
+        private bool Change_A429Label(A429ViewModel port, A429Word word, ref uint update_word)
         {
             // A shared word compares only the label bits, and a unique-SDI word compares the label
             // and SDI bits.
@@ -1203,8 +1206,13 @@ namespace S2309_DATA_PANEL
                     add_remove2.IsUniqueSdi = word.IsUniqueSDI;
                     port.A429WordsToAdd.Add(add_remove2);
                 }
+                else
+                {
+                    update_word = word.Word;
+                }
                 // This returns true whenever the label differs, even if the user answers No. In
-                // that case the caller queues nothing, and the edit is left out.
+                // that case the caller queues nothing, and the edit is left out: update_word goes
+                // back to the current word.
                 return true;
             }
             return false;
@@ -1254,7 +1262,6 @@ namespace S2309_DATA_PANEL
                     if (dataContextType == typeof(A429Word))
                     {
                         var word = (A429Word)menuItem.DataContext;
-                        word.ToggleIsUniqueSDI = true;
                         var add_remove = new Interface_A429Word();
                         add_remove.Word = word.Word;
                         add_remove.Rate = 0;
@@ -1266,7 +1273,7 @@ namespace S2309_DATA_PANEL
             }
             catch (Exception ex)
             {
-                MessageBox.Show("error toggling unique sdi property\n" + ex.Message);
+                MessageBox.Show("error removing this word\n" + ex.Message);
             }
         }
     }
