@@ -51,7 +51,7 @@ namespace S2309_DATA_PANEL
             if (AppSharedMemory.MemoryParameters.Any(pred => pred.IsWellKnownName && pred.Name == wkn))
             {
                 var mp = AppSharedMemory.MemoryParameters.First(pred => pred.IsWellKnownName && pred.Name == wkn);
-                if (wkns.Count == 2 && mp.Memory.Parameters.Any(pred => pred.Name == wkns[1]))
+                if (wkns.Count >= 2 && mp.Memory.Parameters.Any(pred => pred.Name == wkns[1]))
                     mp = mp.Memory.Parameters.First(pred => pred.Name == wkns[1]);
                 try
                 {
@@ -76,7 +76,7 @@ namespace S2309_DATA_PANEL
             if (AppSharedMemory.MemoryParameters.Any(pred => pred.IsWellKnownName && pred.Name == wkn))
             {
                 var mp = AppSharedMemory.MemoryParameters.First(pred => pred.IsWellKnownName && pred.Name == wkn);
-                if (wkns.Count == 2 && mp.Memory.Parameters.Any(pred => pred.Name == wkns[1]))
+                if (wkns.Count >= 2 && mp.Memory.Parameters.Any(pred => pred.Name == wkns[1]))
                     mp = mp.Memory.Parameters.First(pred => pred.Name == wkns[1]);
                 try
                 {
@@ -102,7 +102,7 @@ namespace S2309_DATA_PANEL
             if (AppSharedMemory.MemoryParameters.Any(pred => pred.IsWellKnownName && pred.Name == wkn))
             {
                 var mp = AppSharedMemory.MemoryParameters.First(pred => pred.IsWellKnownName && pred.Name == wkn);
-                if (wkns.Count == 2 && mp.Memory.Parameters.Any(pred => pred.Name == wkns[1]))
+                if (wkns.Count >= 2 && mp.Memory.Parameters.Any(pred => pred.Name == wkns[1]))
                     mp = mp.Memory.Parameters.First(pred => pred.Name == wkns[1]);
                 try
                 {
@@ -129,7 +129,7 @@ namespace S2309_DATA_PANEL
             if (AppSharedMemory.MemoryParameters.Any(pred => pred.IsWellKnownName && pred.Name == wkn))
             {
                 var mp = AppSharedMemory.MemoryParameters.First(pred => pred.IsWellKnownName && pred.Name == wkn);
-                if (wkns.Count == 2 && mp.Memory.Parameters.Any(pred => pred.Name == wkns[1]))
+                if (wkns.Count >= 2 && mp.Memory.Parameters.Any(pred => pred.Name == wkns[1]))
                     mp = mp.Memory.Parameters.First(pred => pred.Name == wkns[1]);
                 try
                 {

@@ -30,7 +30,7 @@ namespace S2309_DATA_PANEL
                 string sFilePath = System.IO.Path.Combine(sCurrentPath, "S2309 Config.txt");
                 foreach (string str in System.IO.File.ReadAllLines(sFilePath))
                 {
-                    string strc = str.Replace("\t", " ");
+                    string strc = str.Replace("\t", " ").TrimEnd();
                     string[] ar = strc.Split(' ');
                     // A line needs at least a key and one more token; a single-word line is
                     // ignored.

@@ -169,7 +169,7 @@ namespace S2309_DATA_PANEL
                     {
                         string strValue = PayloadMemory.Name;
                         if (PayloadMemory.PayloadIndexes.Count > 0)
-                            strValue += "  -  " + PayloadMemory.Time.ToString("HH: mm:ss.fffZ");
+                            strValue += "  -  " + PayloadMemory.Time.ToString("HH:mm:ss.fffZ");
                         strValue += '\n';
 
                         foreach (var pair in PayloadMemory.PayloadIndexes)
@@ -562,7 +562,7 @@ namespace S2309_DATA_PANEL
                         int p_index = 0;
 
                         // add the receivePayload memory memory to the UART
-                        foreach (var element in value.Element("receive").Elements("payload"))
+                        foreach (var element in value.Elements("receive").Elements("payload"))
                         {
                             if (p_index < Payloads.Count())
                             {
@@ -573,7 +573,7 @@ namespace S2309_DATA_PANEL
                             }
                         }
 
-                        foreach (var element in value.Element("transmit").Elements("payload"))
+                        foreach (var element in value.Elements("transmit").Elements("payload"))
                         {
                             if (p_index < Payloads.Count())
                             {

@@ -271,6 +271,8 @@ namespace S2309_DATA_PANEL
                             // test for Enum.Field
                             if (parameters[i] == null)
                             {
+                                // "a, Enum.Field" leaves a space before the enum name.
+                                split[i] = split[i].Trim();
                                 if (split[i].IndexOf(".") > 0)
                                 {
                                     string command_enum = split[i].Substring(0, split[i].IndexOf("."));

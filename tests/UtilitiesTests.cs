@@ -27,6 +27,8 @@ public class UtilitiesTests
 
         Assert.Equal("", Utilities.Command(typeof(U2004), board, "PutIsUniqueSdi(A429Port.TX_1429_1, 0x1FF, True)"));
         Assert.True(board.Status.Find(pred => pred.Port == U2004.A429Port.TX_1429_1).IsUniqueSdi[0xFF]);
+        Assert.Equal("", Utilities.Command(typeof(U2004), board, "PutIsUniqueSdi( A429Port.TX_1429_2, 0x1FF, True)"));
+        Assert.True(board.Status.Find(pred => pred.Port == U2004.A429Port.TX_1429_2).IsUniqueSdi[0xFF]);
 
         Assert.Null(Utilities.Command(typeof(U2004), board, "NoSuchMethod(1)"));
         Assert.Null(Utilities.Command(typeof(U2004), board, "PortStart"));
