@@ -368,10 +368,12 @@ namespace S2309_DATA_PANEL
                     catch (Exception e)
                     {
                         MessageBox.Show("PASS_THRU_STIM Icd error\n" + e.Message);
+                        // A failed load sends no mode to the hardware.
+                        this.SenseActiveRequest = -1;
                     }
 
-                    // Runs even after an error, so Update always resends once after any load
-                    // attempt.
+                    // Runs even after an error, so Update refreshes the view once after any load
+                    // attempt; only a load that set a mode sends it.
                     this.Opacity = 0.6;
                     this.IcdWasChanged = true;
                     // update GUI support, changes based on port type

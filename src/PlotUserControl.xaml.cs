@@ -14,10 +14,11 @@ namespace S2309_DATA_PANEL
         {
             InitializeComponent();
 
-            // The worker starts on Loaded rather than in the constructor, and Loaded can fire more
-            // than once, each time starting another thread.
+            // The worker starts on Loaded rather than in the constructor. Loaded can fire more
+            // than once; only the first starts the thread, which lives until the process ends.
             this.Loaded += (s, e) =>
             {
+                if (DataWorkerThread != null) return;
                 DataWorkerThread = new Thread(DataWorker);
                 DataWorkerThread.IsBackground = true;
                 DataWorkerThread.Start();

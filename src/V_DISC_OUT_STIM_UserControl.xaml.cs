@@ -67,7 +67,7 @@ namespace S2309_DATA_PANEL
                         IcdWasChanged = false; //it was just changed set to unchanged
                         this.NotifyPropertyChange("IsSenseActive"); //update the w/o text
                         this.NotifyPropertyChange("Name"); //update the text data name
-                        this.NotifyPropertyChange("Valuew"); //update the opacity to grey
+                        this.NotifyPropertyChange("Value"); //update the value text
                     }
                     else if (Parameter.Memory.Setter != this) //if someone else set the value, take it over
                     {
