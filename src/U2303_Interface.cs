@@ -166,8 +166,8 @@ namespace S2309_DATA_PANEL
 
         /// <summary>
         /// Watchdog: every 5 seconds, checks whether a card still shows up on this port name. Once
-        /// it is gone, it leaves the loop and disconnects. The first check happens only after the
-        /// first 5-second wait.
+        /// it is gone, it leaves the loop and disconnects; once the port is closed, it just ends.
+        /// The first check happens only after the first 5-second wait.
         /// </summary>
         public void DataWorker()
         {
@@ -184,9 +184,10 @@ namespace S2309_DATA_PANEL
                         break;
                     }
                 }
-            } while (found);
+            } while (found && U2303_Hardware.IsOpen);
 
-            Disconnect();
+            // A port already closed by the user's Disconnect ends the watchdog without another.
+            if (U2303_Hardware.IsOpen) Disconnect();
         }
 
 
@@ -329,7 +330,7 @@ namespace S2309_DATA_PANEL
                 while (port.BytesToRead > 0)
                 {
                     byte[] temp_read_buffer = new byte[port.BytesToRead];
-                    port.Read(temp_read_buffer, 0, port.BytesToRead);
+                    port.Read(temp_read_buffer, 0, temp_read_buffer.Length);
                     ReceivedBuffer.AddRange(temp_read_buffer.ToList());
                 }
 
@@ -408,9 +409,9 @@ namespace S2309_DATA_PANEL
                         if (DateTime.Now.Subtract(StatusTime).TotalMilliseconds > Settings.Default.UI_UPDATE_RATE)
                         {
                             StatusTime = DateTime.Now;
-                            // Status text and the active-word pass run on the UI thread through
-                            // Invoke, which blocks this serial thread until they finish.
-                            Layout.Dispatcher.Invoke(() =>
+                            // Status text and the active-word pass are queued to the UI thread
+                            // without waiting: Close on the UI thread waits for this handler.
+                            Layout.Dispatcher.InvokeAsync(() =>
                             {
                                 ViewModel.Status = "count: " + count.ToString().PadLeft(2) + "  offset: " + offset.ToString().PadLeft(2);
                                 ViewModel.ProcessNewActiveWords();
@@ -424,7 +425,7 @@ namespace S2309_DATA_PANEL
                         // Slides forward one byte at a time until both frame markers line up
                         // again. Each discarded byte also posts a status update to the UI thread.
                         ReceivedBuffer.RemoveRange(0, 1); // frame not 'locked', remove '1' item and try to re-lock
-                        Layout.Dispatcher.Invoke(() =>
+                        Layout.Dispatcher.InvokeAsync(() =>
                         {
                             ViewModel.Status = "framing... ";
                         });
