@@ -124,7 +124,10 @@ namespace S2309_DATA_PANEL
             catch (Exception e)
             {
                 // On failure the error is shown and false is returned; any ports added before the
-                // exception stay in A429_PORTs.
+                // exception stay in A429_PORTs, with their monitors stopped, and the board is free
+                // for the next Find.
+                App.Current.Properties["ait-" + SerialNumber] = false;
+                foreach (var a429 in A429_PORTs) a429.ChronologicalMonitor.Stop();
                 System.Windows.MessageBox.Show("unexpected error connecting to '" + GetHardwareDescription() + "' unable to connect" + "\nerr: " + e.Message, "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
 
@@ -138,6 +141,12 @@ namespace S2309_DATA_PANEL
             {
                 // The worker loop never exits on its own, so it is stopped by aborting it.
                 DataWorkerThread.Abort();
+
+                // Once the worker has ended, the monitors are stopped and the board released, so
+                // the hardware is closed.
+                DataWorkerThread.Join();
+                foreach (var a429 in A429_PORTs) a429.ChronologicalMonitor.Stop();
+                ((IBoard)Hardware_Interface).Dispose();
 
                 RemoveLayouts();
 

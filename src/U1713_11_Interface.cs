@@ -164,8 +164,8 @@ namespace S2309_DATA_PANEL
             try
             {
                 // Stops the worker before closing the COM port. This method is also called from
-                // the worker itself when it finds the port closed.
-                DataWorkerThread.Abort();
+                // the worker itself when it finds the port closed; then it returns on its own.
+                if (Thread.CurrentThread != DataWorkerThread) DataWorkerThread.Abort();
                 ((U1713_11)this.Hardware_Interface).CommPort.Close();
             }
             catch (Exception E)
