@@ -19,7 +19,7 @@ using Xceed.Wpf.AvalonDock.Layout;
 namespace S2309_DATA_PANEL
 {
     /// <summary>
-    /// Interaction logic for U1713_11_USART_Layout.xaml
+    /// Interaction logic for U1713_11_UART_Layout.xaml
     /// </summary>
     public partial class U1713_11_UART_Layout : UserControl
     {
