@@ -54,35 +54,35 @@ namespace S2309_DATA_PANEL {
             /// <summary>
             /// Each port number is worked out as the group's first enum member plus the loop index,
             /// so each group's Port members must be consecutive. For example, i = 5 gives
-            /// SIGNAL_IN_0 + 5. If a member is inserted or reordered inside a group, the wrong port
-            /// gets bound with no error.
+            /// SIGNAL_IN_0_STIM + 5. If a member is inserted or reordered inside a group, the wrong
+            /// port gets bound with no error.
             /// </summary>
             public HardwareContext() {
                 // The cast to Port never checks that the sum names a defined member. A bound
                 // larger than the group still produces a Port value.
                 for (UInt32 i = 0; i < 24; i++) {
                     SIGNAL_IN_STIM_X[i] =
-                        new SIGNAL_IN_STIM_UserControl.SIGNAL_IN_STIM((U1713_11.Port)(i + (UInt32)U1713_11.Port.SIGNAL_IN_0));
+                        new SIGNAL_IN_STIM_UserControl.SIGNAL_IN_STIM((U1713_11.Port)(i + (UInt32)U1713_11.Port.SIGNAL_IN_0_STIM));
                 }
 
                 for (UInt32 i = 0; i < 32; i++) {
                     DISC_OUT_STIM_X[i] =
-                        new DISC_OUT_STIM_UserControl.DISC_OUT_STIM((U1713_11.Port)(i + (UInt32)U1713_11.Port.DISC_OUT_0));
+                        new DISC_OUT_STIM_UserControl.DISC_OUT_STIM((U1713_11.Port)(i + (UInt32)U1713_11.Port.DISC_OUT_0_STIM));
                 }
 
                 for (UInt32 i = 0; i < 8; i++) {
                     PASS_THRU_STIM_X[i] =
-                        new PASS_THRU_STIM_UserControl.PASS_THRU_STIM((U1713_11.Port)(i + (UInt32)U1713_11.Port.PASS_THRU_0));
+                        new PASS_THRU_STIM_UserControl.PASS_THRU_STIM((U1713_11.Port)(i + (UInt32)U1713_11.Port.PASS_THRU_0_STIM));
                 }
 
                 for (UInt32 i = 0; i < 4; i++) {
                     ANALOG_IN_STIM_X[i] =
-                        new ANALOG_IN_STIM_UserControl.ANALOG_IN_STIM((U1713_11.Port)(i + (UInt32)U1713_11.Port.ANALOG_IN_0));
+                        new ANALOG_IN_STIM_UserControl.ANALOG_IN_STIM((U1713_11.Port)(i + (UInt32)U1713_11.Port.ANALOG_IN_0_STIM));
                 }
 
                 for (UInt32 i = 0; i < 2; i++) {
                     V_DISC_OUT_STIM_X[i] =
-                        new V_DISC_OUT_STIM_UserControl.V_DISC_OUT_STIM((U1713_11.Port)(i + (UInt32)U1713_11.Port.V_DISC_OUT_0));
+                        new V_DISC_OUT_STIM_UserControl.V_DISC_OUT_STIM((U1713_11.Port)(i + (UInt32)U1713_11.Port.V_DISC_OUT_0_STIM));
                 }
             }
         }

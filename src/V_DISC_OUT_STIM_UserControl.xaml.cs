@@ -78,11 +78,11 @@ namespace S2309_DATA_PANEL
 
                         this.NotifyPropertyChange("Value");
                     }
-                    else if (!Parameter.IsEqualTo(Convert.ToDouble(hardware.V_DISC_OUT_STIM_X[port - U1713_11.Port.G]))) //if what the card says is different from us, we tried to make a change, or we are out of sync
+                    else if (!Parameter.IsEqualTo(Convert.ToDouble(hardware.V_DISC_OUT_STIM_X[port - U1713_11.Port.V_DISC_OUT_0_STIM]))) //if what the card says is different from us, we tried to make a change, or we are out of sync
                     {
                         if (Parameter.Memory.Setter == this) //if we are the setter and it does not match us we tried to make a change to the hardware, and there has been a delay, update
                         {
-                            Parameter.SetMemoryParameterValue(this, Convert.ToDouble(hardware.V_DISC_OUT_STIM_X[port - U1713_11.Port.G]), DateTimeOffset.UtcNow);
+                            Parameter.SetMemoryParameterValue(this, Convert.ToDouble(hardware.V_DISC_OUT_STIM_X[port - U1713_11.Port.V_DISC_OUT_0_STIM]), DateTimeOffset.UtcNow);
 
                             this.NotifyPropertyChange("Value");
                         }

@@ -48,15 +48,7 @@ namespace U1713_11_Dll_Library
 
             V_DISC_OUT_0_STIM = 140, V_DISC_OUT_1_STIM,
 
-            UART_0_STIM = 150, UART_1_STIM, UART_2_STIM, UART_3_STIM,
-
-            // the short names that the signal layout uses
-            SIGNAL_IN_0 = SIGNAL_IN_0_STIM,
-            DISC_OUT_0 = DISC_OUT_0_STIM,
-            PASS_THRU_0 = PASS_THRU_0_STIM,
-            ANALOG_IN_0 = ANALOG_IN_0_STIM,
-            V_DISC_OUT_0 = V_DISC_OUT_0_STIM,
-            G = V_DISC_OUT_0_STIM
+            UART_0_STIM = 150, UART_1_STIM, UART_2_STIM, UART_3_STIM
         }
 
         /// <summary>
