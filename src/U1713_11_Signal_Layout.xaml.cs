@@ -39,8 +39,7 @@ namespace S2309_DATA_PANEL {
                 new DISC_OUT_STIM_UserControl.DISC_OUT_STIM[32];
 
             /// <summary>
-            /// 4 entries. Index 3 is bound to the control named ANALOG_BASE, not to an
-            /// ANALOG_IN_STIM_3 control.
+            /// 4 entries, one per ANALOG_IN_STIM_n control.
             /// </summary>
             public ANALOG_IN_STIM_UserControl.ANALOG_IN_STIM[] ANALOG_IN_STIM_X =
                 new ANALOG_IN_STIM_UserControl.ANALOG_IN_STIM[4];
@@ -220,15 +219,13 @@ namespace S2309_DATA_PANEL {
             //allocateVariables for brush so we can use for rows that have 2 users controls at a time
             brush = Utilities.GetNewColorBrush();
             // Only the four analog controls are in this grid, so 0 and 1 form the first row and 2
-            // and ANALOG_BASE form the second. The brush goes on 0 and 2.
+            // and 3 form the second. The brush goes on 0 and 2.
             ANALOG_IN_STIM_0.DataContext = context.ANALOG_IN_STIM_X[0];
             ANALOG_IN_STIM_0.Background = brush;
             ANALOG_IN_STIM_1.DataContext = context.ANALOG_IN_STIM_X[1];
             ANALOG_IN_STIM_2.DataContext = context.ANALOG_IN_STIM_X[2];
             ANALOG_IN_STIM_2.Background = brush;
-            // ANALOG_BASE takes the fourth analog model, ANALOG_IN_STIM_X[3]. Renaming the control
-            // in the XAML requires changing this line too.
-            ANALOG_BASE.DataContext = context.ANALOG_IN_STIM_X[3];
+            ANALOG_IN_STIM_3.DataContext = context.ANALOG_IN_STIM_X[3];
 
             /////////////////////////////////////V DISC OUT STUFF HERE/////////////////////////////////////
 
