@@ -146,10 +146,10 @@ namespace S2309_DATA_PANEL
                 if (IsUserEditting == false)
                 {
                     // ID to index
-                    int index = ((int)port - 80);
+                    int index = ((int)port - (int)U1713_11_Dll_Library.U1713_11.Port.DISC_OUT_0_STIM);
 
-                    // Port ids for this kind start at 80, so port 83 reads hardware entry 3; a
-                    // port below 80 gives a negative index.
+                    // Port ids for this kind start at DISC_OUT_0_STIM, so DISC_OUT_3_STIM reads
+                    // hardware entry 3; a port below it gives a negative index.
                     bool TempIsSenseCapable = hardware.GND_DISC_OUT_STIM_X[index].Is_SENSE_Capable;
                     bool TempIsSenseActive = hardware.GND_DISC_OUT_STIM_X[index].Is_SENSE_STIM;
 

@@ -131,8 +131,9 @@ namespace S2309_DATA_PANEL
                 // read latest from hardware
                 if (IsUserEditting == false)
                 {
-                    // Port ids for this kind start at 120, so port 125 reads hardware entry 5.
-                    int index = ((int)port - 120);
+                    // Port ids for this kind start at PASS_THRU_0_STIM, so PASS_THRU_5_STIM reads
+                    // hardware entry 5.
+                    int index = ((int)port - (int)U1713_11_Dll_Library.U1713_11.Port.PASS_THRU_0_STIM);
 
                     bool TempIsSenseActive = hardware.PASS_THRU_STIM_X[index].Is_SENSE_STIM;
 

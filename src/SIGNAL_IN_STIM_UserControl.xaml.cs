@@ -67,9 +67,9 @@ namespace S2309_DATA_PANEL
                     }
                     else
                     {
-                        // The hardware array is indexed from port number 50, so ports below 50
+                        // The hardware array is indexed from SIGNAL_IN_0_STIM, so ports below it
                         // give a negative index and fail here.
-                        int index = (int)port - 50;
+                        int index = (int)port - (int)U1713_11.Port.SIGNAL_IN_0_STIM;
                         // With no pending request and the board reporting a different mode than
                         // the radio buttons, the board wins: the default Icd for its mode is
                         // loaded, which also sets ModeRequest and IcdWasChanged, so the next
