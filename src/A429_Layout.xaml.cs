@@ -507,7 +507,6 @@ namespace S2309_DATA_PANEL
                 // One memory copy per label * 4 + SDI slot, so parameter decoding runs against a
                 // copy and not against the live location.
                 SharedMemory.MemoryLocation[] dict = new SharedMemory.MemoryLocation[1024];
-                var ul = Records.ToList();
                 List<S2309_Interface.LogRecord> records = new List<S2309_Interface.LogRecord>();
                 foreach (var record in Records.ToList())
                 {
@@ -883,7 +882,6 @@ namespace S2309_DATA_PANEL
         {
             if (DataContext.GetType() == typeof(A429ViewModel))
             {
-                var eci_grid = (A429ViewModel)DataContext;
                 var records = HardwareInterface.GetLogRecords(Port);
                 S2309_Interface.SaveRecords(records, HardwareInterface.GetHardwareDescription());
             }

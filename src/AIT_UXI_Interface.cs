@@ -255,7 +255,7 @@ namespace S2309_DATA_PANEL
             String response = Utilities.Command(typeof(AIT_UXI_Interface), this, command);
 
             if (response == null)
-                response = Utilities.Command(typeof(IBoard), (IBoard)Hardware_Interface, command);
+                response = Utilities.Command(typeof(IBoard), Hardware_Interface, command);
 
             return response;
         }
@@ -266,8 +266,6 @@ namespace S2309_DATA_PANEL
             var updateWordList = DateTime.Now;
             try
             {
-                var board = (IBoard)this.Hardware_Interface;
-
                 while (true) //worker threads live until they are aborted
                 {
                     // The idle delay sets the polling period; the parameter and status updates
@@ -277,7 +275,7 @@ namespace S2309_DATA_PANEL
 
                     // Access to the board assumes that Connect has already set all eight port
                     // properties.
-                    if ((IBoard)this.Hardware_Interface != null)
+                    if (this.Hardware_Interface != null)
                     {
                         ProcessRxWords(A429_RX_0);
                         ProcessRxWords(A429_RX_1);

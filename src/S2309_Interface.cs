@@ -56,7 +56,7 @@ namespace S2309_DATA_PANEL
                 ((MainWindow)Application.Current.MainWindow).ClosedTabsMenuItem.ItemsSource = ((MainWindow)Application.Current.MainWindow).ClosedTabs;
             }
 
-            New_Layout.Closed += Layout_Closed; ;
+            New_Layout.Closed += Layout_Closed;
 
             return New_Layout;
         }

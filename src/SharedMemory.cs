@@ -146,7 +146,7 @@ namespace S2309_DATA_PANEL
                     }
                     // Reads the bytes as little-endian, so payload byte Index lands in the lowest
                     // 8 bits of the location.
-                    pi.Memory.SetMemoryLocation(setter_, (long)BitConverter.ToInt64(mem, 0), time_);
+                    pi.Memory.SetMemoryLocation(setter_, BitConverter.ToInt64(mem, 0), time_);
                 }
             }
             public byte[] GetMemoryPayload()

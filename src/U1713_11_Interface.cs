@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using U1713_11_Dll_Library;
-using System;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using static S2309_DATA_PANEL.Utilities;
@@ -12,7 +10,6 @@ using Buffer = U1713_11_Dll_Library.U1713_11.UART_STIM.Hardware.Buffer;
 using static S2309_DATA_PANEL.A429_Layout;
 using static S2309_DATA_PANEL.U1713_11_UART_Layout;
 using Xceed.Wpf.AvalonDock.Layout;
-using System.Windows;
 using System.Threading;
 using static U1713_11_Dll_Library.U1713_11;
 namespace S2309_DATA_PANEL
@@ -181,7 +178,7 @@ namespace S2309_DATA_PANEL
                 var ftdi_ports = Utilities.FindFdtiUsbDevices();
                 // Only FTDI devices whose description exactly matches the board name are offered.
                 // Each one gets its own new hardware object.
-                List<FTDI_Port> FTDI_PORTS = ftdi_ports.Where(pred => pred.NodeDescription == $"U1713-11 Stimulation Board").ToList();
+                List<FTDI_Port> FTDI_PORTS = ftdi_ports.Where(pred => pred.NodeDescription == "U1713-11 Stimulation Board").ToList();
                 foreach (FTDI_Port ftdi_port in FTDI_PORTS)
                 {
                     U1713_11_Interface new_u1713_11 = new U1713_11_Interface(new U1713_11(), ftdi_port.NodeSerialNumber, ftdi_port.NodeComportName);
@@ -247,7 +244,7 @@ namespace S2309_DATA_PANEL
             // Commands are first resolved against this interface and fall back to the hardware
             // object only when that returns null.
             if (response == null)
-                response = Utilities.Command(typeof(U1713_11), ((U1713_11)Hardware_Interface), command);
+                response = Utilities.Command(typeof(U1713_11), Hardware_Interface, command);
             return response;
         }
         /// <summary>
@@ -334,7 +331,7 @@ namespace S2309_DATA_PANEL
             }
             catch (Exception e)
             {
-                MessageBox.Show($"data worker error with U1713-11 Base Station\n" + e.Message);
+                MessageBox.Show("data worker error with U1713-11 Base Station\n" + e.Message);
             }
         }
         private void addA429RecordsToUnProcessedRecordsBuffer()

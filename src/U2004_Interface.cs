@@ -419,7 +419,7 @@ namespace S2309_DATA_PANEL
             string message = Utilities.Command(typeof(U2004_Interface), this, command);
 
             if (message == null)
-            { message = Utilities.Command(typeof(U2004), (U2004)this.Hardware_Interface, command); }
+            { message = Utilities.Command(typeof(U2004), this.Hardware_Interface, command); }
 
             return message;
         }
@@ -470,8 +470,6 @@ namespace S2309_DATA_PANEL
 
             try
             {
-
-                U2004 u2004 = (U2004)Hardware_Interface;
 
                 while (true)
                 {
