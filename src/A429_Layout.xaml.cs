@@ -890,10 +890,10 @@ namespace S2309_DATA_PANEL
         {
             if (DataContext.GetType() == typeof(A429ViewModel))
             {
-                var eci_grid = (A429ViewModel)DataContext;
+                var viewModel = (A429ViewModel)DataContext;
                 // Active words are rebuilt from the incoming traffic. This is how words already
                 // removed from the port disappear from the grid.
-                eci_grid.ClearActiveWords();
+                viewModel.ClearActiveWords();
             }
         }
         private void Port_BeginningEdit(object sender, DataGridBeginningEditEventArgs e)
@@ -917,10 +917,10 @@ namespace S2309_DATA_PANEL
                 // "System.Windows.Controls.StackPanel".
                 string column = e.Column.Header.ToString();
                 string updateValue = ((TextBox)e.EditingElement).Text;
-                A429ViewModel eci_grid = (A429ViewModel)DataContext;
+                A429ViewModel viewModel = (A429ViewModel)DataContext;
                 // An edit cancelled with Escape is not applied.
                 if (e.EditAction == DataGridEditAction.Commit)
-                    UserUpdateValue(eci_grid, word, column, updateValue);
+                    UserUpdateValue(viewModel, word, column, updateValue);
                 word.IsUserEditting = false;
             }
         }
