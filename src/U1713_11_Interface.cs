@@ -175,7 +175,7 @@ namespace S2309_DATA_PANEL
             List<object> hardware = new List<object>();
             try
             {
-                var ftdi_ports = Utilities.FindFdtiUsbDevices();
+                var ftdi_ports = Utilities.FindFtdiUsbDevices();
                 // Only FTDI devices whose description exactly matches the board name are offered.
                 // Each one gets its own new hardware object.
                 List<FTDI_Port> FTDI_PORTS = ftdi_ports.Where(pred => pred.NodeDescription == "U1713-11 Stimulation Board").ToList();

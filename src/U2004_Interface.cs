@@ -352,7 +352,7 @@ namespace S2309_DATA_PANEL
 
             try
             {
-                List<Utilities.FTDI_Port> nodes = Utilities.FindFdtiUsbDevices().Where(pred => pred.NodeDescription == "U2004 Arinc 429 Server").ToList();
+                List<Utilities.FTDI_Port> nodes = Utilities.FindFtdiUsbDevices().Where(pred => pred.NodeDescription == "U2004 Arinc 429 Server").ToList();
 
                 foreach (Utilities.FTDI_Port port in nodes)
                 {

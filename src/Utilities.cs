@@ -84,13 +84,13 @@ namespace S2309_DATA_PANEL
 
 
 
-        static bool findFdtiUsbDevicesFaultDisplayed = false;
+        static bool findFtdiUsbDevicesFaultDisplayed = false;
         /// <summary>
         /// Lists FTDI devices that report a COM port, each opened by location and always closed
         /// again in the finally block. A status failure is logged and returns what was found so
         /// far. An exception shows a message once.
         /// </summary>
-        public static List<FTDI_Port> FindFdtiUsbDevices()
+        public static List<FTDI_Port> FindFtdiUsbDevices()
         {
             List<FTDI_Port> ports = new List<FTDI_Port>();
 
@@ -148,11 +148,11 @@ namespace S2309_DATA_PANEL
             }
             catch (Exception e)
             {
-                if (!findFdtiUsbDevicesFaultDisplayed)
+                if (!findFtdiUsbDevicesFaultDisplayed)
                 {
                     MessageBox.Show("error finding FTDI ports\n" + e.Message);
                 }
-                findFdtiUsbDevicesFaultDisplayed = true;
+                findFtdiUsbDevicesFaultDisplayed = true;
             }
 
             return ports;
