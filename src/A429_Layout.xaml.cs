@@ -319,7 +319,7 @@ namespace S2309_DATA_PANEL
                                 // Bits 10-31 are kept from the current value of the word's slot,
                                 // and bits 0-9 become the label and SDI. For example, a current
                                 // word of 0x60001C12 with sdi_label 0x212 becomes 0x60001E12.
-                                dummy_word = (dummy_word & ~(uint)(0x000003ff)) | (sdi_label & (uint)(0x000003ff));
+                                dummy_word = (dummy_word & ~(uint)(0x000003ff)) | (sdi_label & 0x000003ff);
                                 // add word based on xml
                                 var add_remove = new Interface_A429Word();
                                 add_remove.Word = dummy_word;
@@ -817,7 +817,7 @@ namespace S2309_DATA_PANEL
                             foreach (XElement i in value.Elements("parameter"))
                             {
                                 // 'AddNew_MemoryParameter' will throw an exception if the parameter is invalid
-                                var parameter = App.S2309.AppSharedMemory.AddNew_MemoryParameter(Memory, i);
+                                App.S2309.AppSharedMemory.AddNew_MemoryParameter(Memory, i);
                             }
                         }
                     }

@@ -103,7 +103,7 @@ namespace S2309_DATA_PANEL
                             payIndex.Memory.SetMemoryLocation(payIndex, payIndex.Fixed, DateTimeOffset.UtcNow);
                         foreach(XElement parameter in index.Elements("parameter"))
                         {
-                            MemoryParameter memPar = AddNew_MemoryParameter(payIndex.Memory, parameter);
+                            AddNew_MemoryParameter(payIndex.Memory, parameter);
                         }
                     }
                     return memPay;
